@@ -125,7 +125,9 @@ public sealed class Raft_Network : MonoBehaviour
 
     public void SendWorld(Network_UserId id) => Console.WriteLine($"world sent to {id}");
 
-    public void ReceiveWorld() => Console.WriteLine("world loaded");
+    public void ReceiveWorld()
+    {
+    }
 
     public void ResetSession()
     {
@@ -133,7 +135,6 @@ public sealed class Raft_Network : MonoBehaviour
         IsConnectedToHost = false;
         PlayFabMultiplayerManager.Get().State = PlayFabMultiplayerManagerState.NotConnected;
         PlayFabMultiplayerManager.Get().RemotePlayers.Clear();
-        Console.WriteLine("session ended");
     }
 
     public void OnDataMessage(object sender, PlayFabPlayer from, IntPtr buffer, uint size) =>
