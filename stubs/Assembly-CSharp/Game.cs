@@ -1,5 +1,4 @@
-// Stand-in for the game's own classes that src/ uses: the plain, unpatched game behaviour that
-// the preloader patcher hooks, and no more.
+// Stand-in for the game's classes that src/ uses, with the plain behaviour that the patcher hooks.
 using System;
 using System.Collections.Generic;
 using PlayFab.Party;
@@ -7,12 +6,12 @@ using UnityEngine;
 
 public static class ComponentManager<T>
 {
-    public static T Value { get; set; }
+    public static T Value;
 }
 
 public static class GameManager
 {
-    public static bool IsLeavingGame { get; set; }
+    public static bool IsLeavingGame;
 }
 
 public record struct Network_UserId
@@ -36,7 +35,6 @@ public sealed class PlayerInventory
 {
     private readonly Dictionary<string, int> counts = new Dictionary<string, int>();
 
-    /// <summary>Returns how many were added.</summary>
     public int AddItem(string uniqueName, int amount)
     {
         counts[uniqueName] = GetItemCount(uniqueName) + amount;
@@ -48,11 +46,7 @@ public sealed class PlayerInventory
     public int GetItemCount(string uniqueName) => counts.TryGetValue(uniqueName, out int count) ? count : 0;
 }
 
-public enum PickupItemType
-{
-    Networked,
-    LocalItem,
-}
+public enum PickupItemType { Networked, LocalItem }
 
 public sealed class WaterFloatSemih2 : MonoBehaviour
 {
@@ -95,7 +89,6 @@ public sealed class HarvestableTree : MonoBehaviour
 
 public class ObjectSpawner : MonoBehaviour
 {
-    /// <summary>-1 means no cap.</summary>
     public int maxSpawnedObjects = -1;
     public List<GameObject> spawnedObjects = new List<GameObject>();
 }
@@ -116,12 +109,9 @@ public sealed class ObjectSpawnerManager : MonoBehaviour
 
 public sealed class Raft_Network : MonoBehaviour
 {
-    public static bool IsHost { get; set; }
-
-    /// <summary>True while in a session, host or client.</summary>
-    public bool IsConnectedToHost { get; set; }
-
-    public Network_UserId HostID { get; set; }
+    public static bool IsHost;
+    public bool IsConnectedToHost;
+    public Network_UserId HostID;
 
     public void SendWorld(Network_UserId id) => Console.WriteLine($"world sent to {id}");
 
@@ -131,8 +121,7 @@ public sealed class Raft_Network : MonoBehaviour
 
     public void ResetSession()
     {
-        IsHost = false;
-        IsConnectedToHost = false;
+        IsHost = IsConnectedToHost = false;
         PlayFabMultiplayerManager.Get().State = PlayFabMultiplayerManagerState.NotConnected;
         PlayFabMultiplayerManager.Get().RemotePlayers.Clear();
     }

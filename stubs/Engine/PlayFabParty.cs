@@ -4,16 +4,9 @@ namespace PlayFab.Party;
 using System;
 using System.Collections.Generic;
 
-public enum DeliveryOption
-{
-    Guaranteed,
-}
+public enum DeliveryOption { Guaranteed }
 
-public enum PlayFabMultiplayerManagerState
-{
-    NotConnected,
-    ConnectedToNetwork,
-}
+public enum PlayFabMultiplayerManagerState { NotConnected, ConnectedToNetwork }
 
 public sealed class PlayFabEntityKey
 {
@@ -33,18 +26,13 @@ public sealed class PlayFabMultiplayerManager
 
     public static PlayFabMultiplayerManager Get() => Instance;
 
-    /// <summary>Set by the game process as a session starts and ends.</summary>
     public PlayFabMultiplayerManagerState State { get; set; }
 
     public List<PlayFabPlayer> RemotePlayers { get; } = new List<PlayFabPlayer>();
 
-    /// <summary>Hands the packet to each recipient, which here means printing it as `send TO HEX`.</summary>
-    public bool SendDataMessage(byte[] buffer, IEnumerable<PlayFabPlayer> recipients, DeliveryOption deliveryOption)
+    // Hands the packet to each recipient, which here means printing it as `send TO HEX`.
+    public void SendDataMessage(byte[] buffer, IEnumerable<PlayFabPlayer> recipients, DeliveryOption deliveryOption)
     {
-        foreach (PlayFabPlayer player in recipients)
-        {
-            Console.WriteLine($"send {player.EntityKey.Id} {BitConverter.ToString(buffer)}");
-        }
-        return true;
+        foreach (PlayFabPlayer player in recipients) Console.WriteLine($"send {player.EntityKey.Id} {BitConverter.ToString(buffer)}");
     }
 }

@@ -7,10 +7,9 @@ using System.Linq;
 
 public class Object
 {
-    public string name { get; set; }
+    public string name;
 }
 
-/// <summary>Holds the components added to it, so a component can find its siblings.</summary>
 public class GameObject : Object
 {
     private readonly List<Component> components = new List<Component>();
@@ -40,14 +39,12 @@ public class MonoBehaviour : Component
 {
 }
 
-/// <summary>The game process raises these events; nothing else drives them.</summary>
 public static class Application
 {
     public static event Action onBeforeRender;
 
     public static event Action quitting;
 
-    /// <summary>Called by the game process once a frame.</summary>
     public static void Render() => onBeforeRender?.Invoke();
 
     public static void Quit() => quitting?.Invoke();
@@ -55,6 +52,5 @@ public static class Application
 
 public static class Time
 {
-    /// <summary>Advanced by the game process's frames.</summary>
-    public static float unscaledTime { get; set; }
+    public static float unscaledTime;
 }
