@@ -104,6 +104,7 @@ internal sealed class Game
                 return FormattableString.Invariant($"time {Time.unscaledTime}");
             case "pickup":
                 string kind = words[1], itemName = words[2];
+                if (!"flotsam floating dropped hook other".Split(' ').Contains(kind)) return $"unknown pickup kind: {kind}";
                 PickupItem item = new GameObject().AddComponent<PickupItem>();
                 item.name = itemName;
                 // flotsam and other are networked, flotsam from the plank spawner.
