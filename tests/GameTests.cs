@@ -23,6 +23,7 @@ public class GameTests
         FileSystem.CopyDirectory(Folder, unpatched);
         Directory.Delete(Path.Combine(unpatched, "BepInEx", "patchers"), true);
         Check(Play("FlotsamPickup = 2", "host\npickup flotsam Plank 3", unpatched), "patcher is missing", "Plank 3");
+        Directory.Delete(unpatched, true);
     }
 
     [Fact]
