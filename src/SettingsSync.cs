@@ -36,8 +36,7 @@ internal static class SettingsSync
         if (network != null && network.IsConnectedToHost && !GameManager.IsLeavingGame)
         {
             // A packet with both values 0 is the request form.
-            SendTo(network.HostID,
-                SettingsPacket.Create(0, 0));
+            SendTo(network.HostID, SettingsPacket.Create(0, 0));
         }
     }
 
