@@ -50,8 +50,7 @@ public static class Patcher
             il.Emit(OpCodes.Dup);
             il.Emit(OpCodes.Brtrue, call);
             il.Emit(OpCodes.Pop);
-            if (original != null) Load(original.Parameters.Count + 1);
-            if (original != null) il.Emit(OpCodes.Callvirt, original);
+            if (original != null) { Load(original.Parameters.Count + 1); il.Emit(OpCodes.Callvirt, original); }
             else if (func) il.Emit(result.MetadataType == MetadataType.Boolean ? OpCodes.Ldc_I4_1 : OpCodes.Ldarg_0);
             il.Emit(OpCodes.Ret);
             il.Append(call);

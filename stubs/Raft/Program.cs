@@ -110,8 +110,7 @@ internal sealed class Game
                 // flotsam and other are networked, flotsam from the plank spawner.
                 if (kind is "flotsam" or "other") item.networkID = item.gameObject.AddComponent<PickupItem_Networked>();
                 if (kind == "flotsam") item.networkID.spawner = spawners["plank"];
-                if (kind == "floating") item.gameObject.AddComponent<WaterFloatSemih2>();
-                if (kind == "floating") item.pickupItemType = PickupItemType.LocalItem;
+                if (kind == "floating") { item.gameObject.AddComponent<WaterFloatSemih2>(); item.pickupItemType = PickupItemType.LocalItem; }
                 item.isDropped = kind == "dropped";
                 if (kind == "hook") item.tag = "PickupHook";
                 if (words[4] == "instance") item.itemInstance = new ItemInstance { UniqueName = itemName, Amount = int.Parse(words[3]) };
