@@ -90,9 +90,10 @@ public class GameTests
     private static void Check(string output, params string[] parts)
     {
         int at = 0;
+        string[] lines = output.Split(Environment.NewLine);
         foreach (string part in parts)
         {
-            at = Array.FindIndex(output.Split(Environment.NewLine), at, line => line.Contains(part)) + 1;
+            at = Array.FindIndex(lines, at, line => line.Contains(part)) + 1;
             Assert.True(at > 0, $"'{part}' not in order in:\n{output}");
         }
     }
